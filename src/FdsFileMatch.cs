@@ -14,7 +14,7 @@ public sealed class FdsFileSpec
 public static class FdsFileMatch
 {
     /// <summary>16進の検証と解釈の重複を避ける</summary>
-    private static byte[] Hex(string text)
+    internal static byte[] Hex(string text)
     {
         if (text == null || text.Length % 2 != 0) throw new Exception("不正なファイル照合情報です。");
         var b = new byte[text.Length / 2]; for (int i = 0; i < b.Length; i++) b[i] = Convert.ToByte(text.Substring(i * 2, 2), 16);
