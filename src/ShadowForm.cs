@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -15,10 +14,9 @@ public sealed class ShadowForm : Form
     public void Follow(Form f)
     {
         // The shadow lies 6 pixels down and to the right, shown only while the form is visible and
-        // not minimized, and the form is raised so that it stays in front of the shadow.
+        // not minimized. Once it appears, the form is raised so that it stays in front of the shadow.
         Bounds = new Rectangle(f.Left + 6, f.Top + 6, f.Width, f.Height);
         bool show = f.Visible && f.WindowState != FormWindowState.Minimized;
-        if (show != Visible) Visible = show;
-        if (show) f.BringToFront();
+        if (show != Visible) { Visible = show; if (show) f.BringToFront(); }
     }
 }
