@@ -11,8 +11,8 @@ using System.Collections.Generic;
 public sealed class MainForm : Form
 {
     private ShadowForm shadow;
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool ReleaseCapture();
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr h, int m, IntPtr w, IntPtr l);
+    [DllImport("user32.dll")] private static extern bool ReleaseCapture();
+    [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr h, int m, IntPtr w, IntPtr l);
     /// <summary>
     /// The shadow exists only after the first show, so the move, visibility and size handlers check
     /// for null before following.
@@ -70,7 +70,7 @@ public sealed class MainForm : Form
             // The size is checked before the whole file is read into memory, with a limit of 16
             // MiB. The CRC is written before matching, so if matching throws, the catch can keep
             // it and add NG.
-            b.Click+=(s,e)=>{using(var d=new OpenFileDialog{Title=Engine.InputLabel(r,index),Filter="入力ファイル|*.fds;*.rom;*.bin|すべてのファイル|*.*",CheckFileExists=true}){if(d.ShowDialog(this)==DialogResult.OK){box.Text=d.FileName;check.Text="確認中…";check.ForeColor=Color.DimGray;check.Refresh();try{if(new System.IO.FileInfo(d.FileName).Length>16777216L)throw new Exception("対応する入力サイズを超えています。");var data=File.ReadAllBytes(d.FileName);check.Text="CRC32値 "+Engine.Crc32(data);bool ok=Engine.Matches(r.sources[index],data);check.Text="CRC32値 "+Engine.Crc32(data)+"  "+(ok?"OK":"NG");check.ForeColor=ok?Color.FromArgb(20,115,55):Color.Firebrick;status.Text=ok?(r.sources[index].files!=null?"ゲームデータ：一致（"+r.sources[index].files.Length+"/"+r.sources[index].files.Length+"）":"対応する入力と一致しました。"):"入力不一致です。ファイルの版・ヘッダー等を確認してください。";}catch(Exception x){check.Text=(check.Text.StartsWith("CRC32値 ")?check.Text:"CRC32値 —")+"  NG";check.ForeColor=Color.Firebrick;status.Text=x.Message;}}}};fields.Controls.Add(b);}
+            b.Click+=(s,e)=>{using(var d=new OpenFileDialog{Title=Engine.InputLabel(r,index),Filter="入力ファイル|*.fds;*.rom;*.bin|すべてのファイル|*.*",CheckFileExists=true}){if(d.ShowDialog(this)==DialogResult.OK){box.Text=d.FileName;check.Text="確認中…";check.ForeColor=Color.DimGray;check.Refresh();try{if(new FileInfo(d.FileName).Length>16777216L)throw new Exception("対応する入力サイズを超えています。");var data=File.ReadAllBytes(d.FileName);check.Text="CRC32値 "+Engine.Crc32(data);bool ok=Engine.Matches(r.sources[index],data);check.Text="CRC32値 "+Engine.Crc32(data)+"  "+(ok?"OK":"NG");check.ForeColor=ok?Color.FromArgb(20,115,55):Color.Firebrick;status.Text=ok?(r.sources[index].files!=null?"ゲームデータ：一致（"+r.sources[index].files.Length+"/"+r.sources[index].files.Length+"）":"対応する入力と一致しました。"):"入力不一致です。ファイルの版・ヘッダー等を確認してください。";}catch(Exception x){check.Text=(check.Text.StartsWith("CRC32値 ")?check.Text:"CRC32値 —")+"  NG";check.ForeColor=Color.Firebrick;status.Text=x.Message;}}}};fields.Controls.Add(b);}
     }
 
     /// <summary>変換の終了をボタン状態と表示まで確実に返す</summary>
