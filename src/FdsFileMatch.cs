@@ -41,10 +41,10 @@ public static class FdsFileMatch
              || f.side < 0 || f.side >= s.sideKeys.Length) throw new Exception("不正なファイル情報です。");
             // The file length is header bytes 13 and 14, little-endian, plus 17: a 16-byte header
             // block and one block-type byte. For example, bytes 0x00 and 0x02 give 512 + 17 = 529.
-            int l = h[13] + 256 * h[14] + 17, e = 16 + f.side * 65500;
+            int l = h[13] + 256 * h[14] + 17, start = 16 + f.side * 65500;
             // The file must start past the 58-byte side preamble and end within its own side. The
             // same header may appear only once per side.
-            if (f.offset < e + 58 || f.offset > e + 65500 - l || !keys.Add(f.side + ":" + f.header))
+            if (f.offset < start + 58 || f.offset > start + 65500 - l || !keys.Add(f.side + ":" + f.header))
                 throw new Exception("ファイル位置が不正です。");
             // The usage map rejects any placement that overlaps another file.
             for (int i = f.offset; i < f.offset + l; i++) { if (used[i]) throw new Exception("ファイル位置が重複しています。"); used[i] = true; }
@@ -60,16 +60,16 @@ public static class FdsFileMatch
         var seen = new HashSet<FdsFileSpec>();
         for (int side = 0; side < s.sideKeys.Length; side++)
         {
-            int e = side * 65500, end = e + 65500;
+            int start = side * 65500, end = start + 65500;
             // The 8-byte key is taken from payload bytes 15–19, 21–22 and 25 of the side.
-            var key = p.Skip(e + 15).Take(5).Concat(p.Skip(e + 21).Take(2)).Concat(p.Skip(e + 25).Take(1)).ToArray();
+            var key = p.Skip(start + 15).Take(5).Concat(p.Skip(start + 21).Take(2)).Concat(p.Skip(start + 25).Take(1)).ToArray();
             if (!key.SequenceEqual(Hex(s.sideKeys[side])))
                 throw new Exception("ゲーム識別情報・面・起動情報が一致しません。");
             // Byte 57 holds the side's file count, and it must equal the number of specs listed
             // for that side.
-            if (p[e + 57] != s.files.Count(f => f.side == side)) throw new Exception("ゲームファイル数が一致しません。");
-            int pos = e + 58;
-            for (int i = 0; i < p[e + 57]; i++)
+            if (p[start + 57] != s.files.Count(f => f.side == side)) throw new Exception("ゲームファイル数が一致しません。");
+            int pos = start + 58;
+            for (int i = 0; i < p[start + 57]; i++)
             {
                 // A header block has type 3, and its data block of type 4 must follow at 16 bytes
                 // on.
